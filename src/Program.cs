@@ -11,7 +11,7 @@ namespace ParaWriter
         private int Channel;
         private int ReturnCode;
         private int RetryCnt;
-        private bool WaitingForRsp;
+        private volatile bool WaitingForRsp;
         private Keb.Com.reqEntry Response;
         private string RspText;
         private int[] RspData;
@@ -86,7 +86,7 @@ namespace ParaWriter
                 ln -= 3;
                 // The arrays hold 8 jobs, so any further triple after the eighth is a command line
                 // error.
-                if ((prog.JobCnt > 7) && (ln > 0))
+                if ((prog.JobCnt > 7) && (ln >= 3))
                 {
                     return -110; // -110 == error in command line
                 }
@@ -128,6 +128,8 @@ namespace ParaWriter
             {
                 System.Console.WriteLine("Starting job #" + i.ToString());
 
+                // Set before the request, as the callback may clear it before the request returns.
+                WaitingForRsp = true;
                 if (Service[i] == 0)  // MOVI-spacebus
                 {
                     myServ.ValueWriteRequest(Channel, Node, ParaIdx[i], ParaValue[i], SetSubIdx[i], i);
@@ -145,7 +147,6 @@ namespace ParaWriter
                 }
 
                 // Polls every 10 ms until the callback clears the flag.
-                WaitingForRsp = true;
                 while (WaitingForRsp)
                 {
                     System.Threading.Thread.Sleep(10);
@@ -214,10 +215,10 @@ namespace ParaWriter
 
         void IServicesCallback.ServiceResponse(Keb.Com.reqEntry rsp, string text, params int[] data)
         {
-            WaitingForRsp = false;
             Response = rsp;
             RspText = text;
             RspData = data;
+            WaitingForRsp = false;
 
         }
 

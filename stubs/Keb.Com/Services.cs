@@ -1,6 +1,7 @@
 // Stand-in for the drive communication library Keb.Com and the drive behind it: no serial port and
 // no wire protocol. Each write is answered on another thread after a short delay, like a bus reply,
-// and the drive prints one line of what it took.
+// or at once, before the request returns, when a test sets no delay; the drive prints one line of
+// what it took.
 using System;
 using System.Collections.Generic;
 using System.Threading;
@@ -25,6 +26,8 @@ namespace Keb.Com
     {
         // The drive's answer to every write; a test may set another to reach the retry path.
         public static int DriveResult = 0;
+        // The bus delay in ms before each answer; a test may set 0 for a drive that answers at once.
+        public static int ReplyDelay = 30;
 
         private Dictionary<int, IServicesCallback> channels = new Dictionary<int, IServicesCallback>();
         private int nextChannel;
@@ -77,12 +80,15 @@ namespace Keb.Com
             lock (channels)
                 cb = channels[channel];
             reqEntry rsp = new reqEntry { result = DriveResult };
-            Task.Run(() =>
+            Action answer = () =>
             {
-                Thread.Sleep(30);
                 System.Console.WriteLine("drive: " + taken + " result " + rsp.result);
                 cb.ServiceResponse(rsp, taken, tag);
-            });
+            };
+            if (ReplyDelay == 0)
+                answer();
+            else
+                Task.Run(() => { Thread.Sleep(ReplyDelay); answer(); });
         }
     }
 }

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Reflection;
+using System.Threading.Tasks;
 using Keb.Com;
 using Xunit;
 
@@ -28,7 +29,7 @@ namespace ParaWriter.Tests
         }
 
         [Fact]
-        public void WritesEveryServiceOverComPort()
+        public async Task WritesEveryServiceOverComPort()
         {
             int rc = run(out string output, "com4", "57600", "0x10",
                 "8300", "m2", "26", "1Ah", "i", "-5", "0x0010", "A", "7", "11", "c3", "12h");
@@ -40,6 +41,20 @@ namespace ParaWriter.Tests
             Assert.Contains("node 16 CP array index 16 value 7", output);
             Assert.Contains("node 16 CANopen 11 sub 3 value 18", output);
             Assert.Contains("Starting job #3", output);
+
+            // A drive that answers before the request returns must not leave the program waiting.
+            Services.ReplyDelay = 0;
+            try
+            {
+                Task<int> quick = Task.Run(() => run(out string quickOutput, "COM4", "57600", "1", "8300", "m0", "26", "8301", "m0", "1"));
+
+                Assert.Same(quick, await Task.WhenAny(quick, Task.Delay(5000)));  // else the program hangs
+                Assert.Equal(0, await quick);
+            }
+            finally
+            {
+                Services.ReplyDelay = 30;
+            }
         }
 
         [Fact]
