@@ -92,8 +92,7 @@ namespace ParaWriter
                 }
             }
 
-            i = prog.run();
-            return i;
+            return prog.run();
         }
 
         private int run()
@@ -108,12 +107,12 @@ namespace ParaWriter
             {
                 // "com" in any case opens a serial port whose number follows it, e.g. "COM4" gives
                 // port 4 with BaudPort as baud rate.
-                Channel = myServ.OpenChannel(int.Parse(ComDevice.Substring(3)), BaudPort, 500, (IServicesCallback)this);
+                Channel = myServ.OpenChannel(int.Parse(ComDevice.Substring(3)), BaudPort, 500, this);
             }
             else
             {
                 // Any other device name is opened as an adapter, with BaudPort cut to 16 bits.
-                Channel = myServ.OpenChannel(ComDevice, (UInt16)BaudPort, 500, (IServicesCallback)this);
+                Channel = myServ.OpenChannel(ComDevice, (UInt16)BaudPort, 500, this);
             }
 
             if (Channel < 0)
@@ -143,7 +142,7 @@ namespace ParaWriter
                 }
                 else // CANopen
                 {
-                    myServ.CANopenValueWriteRequest(Channel, Node, ParaIdx[i], ParaValue[i], (int) SetSubIdx[i], i);
+                    myServ.CANopenValueWriteRequest(Channel, Node, ParaIdx[i], ParaValue[i], SetSubIdx[i], i);
                 }
 
                 // Polls every 10 ms until the callback clears the flag.
