@@ -16,7 +16,7 @@ namespace ParaWriter
         private string RspText;
         private int[] RspData;
 
-        // command line parametes
+        // command line parameters
         private string ComDevice;
         private int BaudPort;
         private int Node;
